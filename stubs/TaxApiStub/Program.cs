@@ -63,7 +63,7 @@ namespace TaxApiStub
         {
             string credentials = Convert.ToBase64String(Encoding.ASCII.GetBytes(data["client_id"] + ":" + data["client_secret"]));
             Dictionary<string, string> form = body.Split('&').Select(p => p.Split('='))
-                .ToDictionary(p => WebUtility.UrlDecode(p[0]), p => WebUtility.UrlDecode(p.Length > 1 ? p[1] : ""));
+                .ToDictionary(p => WebUtility.UrlDecode(p[0]), p => WebUtility.UrlDecode(p[1]));
             answer = new JObject();
             if (authorization != "Basic " + credentials)
             {
