@@ -14,7 +14,7 @@ namespace ShaamApi
             Globals glb = new Globals();
             string Appres = "";
             string message = String.Empty;
-            string sss = "";
+            string code = "";
             // The token is refreshed when it has expired or has less than a minute left. An
             // unparsable Expr throws here.
             if ((Convert.ToDateTime(glb.Expr) - DateTime.Now).TotalMinutes < 1)
@@ -39,18 +39,18 @@ namespace ShaamApi
                 glb.SaveResult("999", "", "Can't get token, check auth code"); 
                 System.Environment.Exit(-1);
             }
-           // Any action other than OldHesh leaves sss, Appres and message empty, and those empty
+           // Any action other than OldHesh leaves code, Appres and message empty, and those empty
            // values are still saved.
            switch (glb.Action)
             {
                 case "OldHesh":
                     {
-                        sss = new OldHesh().GetOldHesh(glb, glb.OldInvoiceEndPoing, out Appres, out message);
+                        code = new OldHesh().GetOldHesh(glb, glb.OldInvoiceEndPoing, out Appres, out message);
                         break;
                     }
             }
 
-            glb.SaveResult(sss, Appres, message);
+            glb.SaveResult(code, Appres, message);
 
             // Exit code 99 marks a run that reached the end, whatever the API result.
             System.Environment.Exit(99);
