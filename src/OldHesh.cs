@@ -16,14 +16,6 @@ namespace ShaamApi
         /// </summary>
         public string GetOldHesh(Globals glb, string EndPoint, out string ApproveCode, out string message)
         {
-
-
-            string TaxGovClientId = glb.TaxGovClientId;
-            string TaxGovClientSecret = glb.TaxGovClientSecret;
-            string TokenEndpoint = glb.ShaamTokenEndpoint;
-            string TaxOpenAPIUrl = glb.TaxOpenAPIUrl;
-            string ShaamTokenEndpoint = glb.ShaamTokenEndpoint;
-
             HttpClient client = new HttpClient();
 
 
