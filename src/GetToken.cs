@@ -67,8 +67,7 @@ namespace ShaamApi
             using
              (response)
             {
-                bool result = response.Result.IsSuccessStatusCode;
-                if (result)
+                if (response.Result.IsSuccessStatusCode)
                 {
                     ret = response.Result.Content.ReadAsStringAsync().Result;
                 }

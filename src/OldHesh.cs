@@ -28,8 +28,7 @@ namespace ShaamApi
             // confirmation number stays a string.
             User us = new User { Customer_VAT_Number = Convert.ToInt32(glb.Customer_VAT_Number), Confirmation_Number = glb.Confirmation_Number, Vat_Number = Convert.ToInt32(glb.VAT_Number) };
             string JsonUser = JsonConvert.SerializeObject(us);
-            StringContent httpContent = new StringContent(JsonUser, null, "application/json");
-            request.Content = httpContent;
+            request.Content = new StringContent(JsonUser, null, "application/json");
             ApproveCode = "";
             // Stays "Bad request" when the status is not a success.
             message = "Bad request";
@@ -41,8 +40,7 @@ namespace ShaamApi
             using
              (response)
             {
-                bool result = response.Result.IsSuccessStatusCode;
-                if (result)
+                if (response.Result.IsSuccessStatusCode)
                 {
                     ret = response.Result.Content.ReadAsStringAsync().Result;
                     // Each field is read from under the JSON "Message" object. An absent field
