@@ -64,7 +64,7 @@ namespace ShaamApi
                         key.Close();
                         message = "OK";
                     }
-                    catch { message = response.Result.Content.ReadAsStringAsync().Result; (response.Result.StatusCode).ToString(); }
+                    catch { message = response.Result.Content.ReadAsStringAsync().Result; }
                 }
             }
 
